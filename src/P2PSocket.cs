@@ -25,11 +25,12 @@ namespace Rimo
         /// <summary>Binds to the any-address on a free port and starts receiving at once. Throws on failure.</summary>
         public P2PSocket(bool v6)
         {
-            _socket = new Socket(v6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            try { _socket.Bind(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0)); }
+            var any = new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+            _socket = new Socket(any.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+            try { _socket.Bind(any); }
             catch { _socket.Dispose(); throw; }
             Port = ((IPEndPoint)_socket.LocalEndPoint).Port;
-            _ = ReceiveLoop(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
+            _ = ReceiveLoop(any);
         }
 
         private async Task ReceiveLoop(IPEndPoint any)
