@@ -52,7 +52,7 @@ namespace Rimo
         public bool Encrypted => _crypto != null;
 
         private readonly byte[] _roomHash; // 4-byte routing tag inside binary frames
-        private DateTime _lastUdpRx = DateTime.UtcNow; // last binary frame received over direct UDP
+        private DateTime _lastUdpRx = DateTime.UtcNow; // last direct ACK or binary frame received over direct UDP
 
         public event Action<byte[]> BinaryReceived; // RUDP data path (binary, direct UDP or relay)
 
@@ -252,7 +252,7 @@ namespace Rimo
                     // Only the first ACK on any path sets Method and the path. Later ACKs,
                     // including relay ones, are ignored.
                     if (Connected) return;
-                    _sock = sock; _remote = from;
+                    _sock = sock; _remote = from; _lastUdpRx = DateTime.UtcNow; // the ACK proves the direct path
                     // Ticks are 100 ns units, so dividing by 10000 gives milliseconds. For
                     // example, 2,500,000 ticks is 250 ms. The timestamp is our own, echoed back,
                     // so clock skew between peers does not matter.

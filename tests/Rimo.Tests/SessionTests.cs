@@ -105,7 +105,7 @@ namespace Rimo.Tests
         private static async Task<bool> Arrives(Task t) => await Task.WhenAny(t, Task.Delay(Quiet)) == t;
 
         [Fact]
-        public async Task Relay_NoCandidatesFallThroughToRelayAndCarryFullChunks()
+        public async Task Relay_NoCandidatesFallThroughToRelayAndCarryFullChunks_LateDirectAckCarriesDataDirect()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -120,6 +120,24 @@ namespace Rimo.Tests
             Assert.True(a.ViaRelay && b.ViaRelay);
             await AssertExchange(a, b, a.MaxChunk);
             a.Dispose(); b.Dispose();
+
+            // C's only candidate for D is C's own socket, so C reaches the relay phase and opens the
+            // relay, while D connects directly and never joins the relay. When C learns D's address
+            // late, its direct ACK wins, and data must then go direct.
+            var (meC, meD) = (Side(("host", 0)), Side(("host", 0)));
+            var toD = new Dictionary<string, IPEndPoint> { ["host"] = meC.Cands["host"] };
+            var c = new Session(meC, "C", "room", toD, true);
+            var d = new Session(meD, "D", "room", meC.Cands, false);
+            var relayPhase = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            var cUp = c.ConnectAsync(s => { if (s.StartsWith("3")) relayPhase.TrySetResult(); });
+            Assert.True(await d.ConnectAsync(_ => { }));
+            await relayPhase.Task.WaitAsync(Bound);
+            await Task.Delay(Quiet); // the relay opens on loopback meanwhile
+            toD["host"] = meD.Cands["host"];
+            Assert.True(await cUp);
+            Assert.Equal("host", c.Method);
+            await AssertExchange(c, d, c.MaxChunk);
+            c.Dispose(); d.Dispose();
         }
 
         [Fact]
