@@ -13,7 +13,7 @@ namespace Rimo
     /// </summary>
     public sealed class P2PSocket : IDisposable
     {
-        private const byte BinaryMarker = 183;
+        internal const byte BinaryMarker = 183;
 
         private readonly Socket _socket;
         private volatile bool _closed;

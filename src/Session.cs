@@ -327,7 +327,7 @@ namespace Rimo
         /// never matches.
         /// </summary>
         private bool RoomMatch(byte[] b)
-            => b.Length >= 5 && b[0] == 183
+            => b.Length >= 5 && b[0] == P2PSocket.BinaryMarker
                && b[1] == _roomHash[0] && b[2] == _roomHash[1] && b[3] == _roomHash[2] && b[4] == _roomHash[3];
 
         private bool RaiseBinary(byte[] b)
@@ -387,7 +387,7 @@ namespace Rimo
             if (_closed || !Connected) return;
             int n = payload.Length;
             var frame = new byte[n + 5];
-            frame[0] = 183;
+            frame[0] = P2PSocket.BinaryMarker;
             Buffer.BlockCopy(_roomHash, 0, frame, 1, 4);
             Buffer.BlockCopy(payload, 0, frame, 5, n);
 
