@@ -218,10 +218,9 @@ namespace Rimo
             // so a late HELLO on the same path can never be mistaken for user data.
             if (msg.StartsWith("D "))
             {
-                string payload;
                 // Encrypted sessions drop "D " text entirely, since plaintext would bypass
                 // sealing.
-                if (_crypto != null || !TakeData(msg, out payload)) return; // encrypted sessions take data only as binary frames
+                if (_crypto != null || !TakeData(msg, out string payload)) return; // encrypted sessions take data only as binary frames
                 lock (_lock)
                 {
                     if (!IsPeerAddress(from.Address)) return; // plaintext data only from the peer's own addresses
@@ -267,8 +266,7 @@ namespace Rimo
             if (_closed) return;
             if (msg.StartsWith("D "))
             {
-                string payload;
-                if (_crypto == null && TakeData(msg, out payload)) Raise(payload);
+                if (_crypto == null && TakeData(msg, out string payload)) Raise(payload);
                 return;
             }
             string[] p = msg.Split(' ');
@@ -347,9 +345,9 @@ namespace Rimo
                     Raise(txt);
                     return true;
                 }
-                byte[] x = new byte[body.Length - 1]; // data chunk ⇒ strip prefix
-                Buffer.BlockCopy(body, 1, x, 0, x.Length);
-                body = x;
+                byte[] chunk = new byte[body.Length - 1]; // data chunk ⇒ strip prefix
+                Buffer.BlockCopy(body, 1, chunk, 0, chunk.Length);
+                body = chunk;
             }
             else
             {
