@@ -256,7 +256,7 @@ namespace Rimo
                     // example, 2,500,000 ticks is 250 ms. The timestamp is our own, echoed back,
                     // so clock skew between peers does not matter.
                     FirstRttMs = Math.Max(0, (DateTime.UtcNow.Ticks - tsEcho) / 10000.0);
-                    Method = p[3]; // label the proven candidate type (host / srflx2 / sym / …)
+                    Method = p[3]; // label the proven candidate type (host / host6 / stun / stun2 / bday)
                 }
             }
         }
